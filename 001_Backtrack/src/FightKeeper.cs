@@ -211,7 +211,7 @@ internal static class FightKeeper
         {
             StartTime = fight.StartTime,
             RoomHash = fight.RoomHash,
-            Multiplayer = RunManager.Instance.NetService.Type == NetGameType.Multiplayer,
+            Multiplayer = RunManager.Instance.NetService.Type == NetGameType.Host,
             Floor = fight.Floor,
             Encounter = fight.Encounter,
             Point = new TurnMark
@@ -273,7 +273,7 @@ internal static class FightKeeper
         if (TurnHistory.Suspended || ReplayViewer.Active || TurnHistory.Current is not { } fight
             || fight.Replay.events.Count != 0) return;   // only a fight that's just being set up
 
-        fight.RoomHash = CheckpointStore.SlotHash(RunManager.Instance.NetService.Type == NetGameType.Multiplayer);
+        fight.RoomHash = CheckpointStore.SlotHash(RunManager.Instance.NetService.Type == NetGameType.Host);
 
         var saved = Read(fight.StartTime);
         if (saved is null) return;
@@ -315,7 +315,7 @@ internal static class FightKeeper
         // started twice.
         if (!loading || TurnHistory.Suspended || ReplayViewer.Active || _pickingUp) return;
         var runManager = RunManager.Instance;
-        bool coop = runManager.NetService.Type == NetGameType.Multiplayer;
+        bool coop = runManager.NetService.Type == NetGameType.Host;
         if (runManager.NetService.Type != NetGameType.Singleplayer && !coop) return;
         if (runManager.DailyTime != null || !EventFights.AtEventStart()) return;
 
@@ -382,7 +382,7 @@ internal static class FightKeeper
 
             // Co-op is asked only after settling, when the others' answers have had time to
             // arrive.
-            if (RunManager.Instance.NetService.Type == NetGameType.Multiplayer &&
+            if (RunManager.Instance.NetService.Type == NetGameType.Host &&
                 await EveryoneCanFollow(saved.EventChoices is not null) is { } objection)
             {
                 Log.Warn("[Backtrack] Not picking up the co-op fight: " + objection);

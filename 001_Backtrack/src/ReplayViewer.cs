@@ -776,7 +776,7 @@ internal sealed class ReplayViewer
       return;
     }
     // Rewinder.Begin runs once the main menu is back and before the curtain lifts.
-    TaskHelper.RunSafely(Leave(then: () => Rewinder.Begin(run, start, openTurn: true)));
+    TaskHelper.RunSafely(Leave(then: () => Rewinder.Begin(run, start, resumeFight: true)));
   }
 
   /// <summary>

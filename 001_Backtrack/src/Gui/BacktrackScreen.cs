@@ -1303,8 +1303,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
             {
                 return _pickRows.Count > 0
                     ? "Pick a checkpoint to rewind to: " +
-                      char.ToLowerInvariant("HP, gold, deck, relics and potions all go back to how they were."[0]) +
-                      "HP, gold, deck, relics and potions all go back to how they were."[1..] +
+                      "HP, gold, deck, relics and potions all go back to how they were." +
                       " Or pick something else an Ancient offered, to have taken that instead and stay where you are."
                     : "Pick a checkpoint to rewind to. HP, gold, deck, relics and potions all go back to how they were.";
             }
@@ -1550,7 +1549,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         {
             RunIndex run = _run;
             Close();
-            Rewinder.Begin(run, head, savedFight: true);
+            Rewinder.Begin(run, head, resumeFight: true);
             return;
         }
 
@@ -1562,7 +1561,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
 
         RunIndex target = _run!;
         Close();
-        Rewinder.Begin(target, cp, savedFight: false);
+        Rewinder.Begin(target, cp);
     }
 
     private void Close()

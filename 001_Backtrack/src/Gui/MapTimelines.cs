@@ -492,7 +492,7 @@ internal static class MapTimelines
             Close();
             // A full-screen root that stops the mouse catches clicks outside the panel; the panel
             // stops its own clicks so they don't reach the root.
-            var root = new Control { MouseFilter = MouseFilterEnum.Stop, Theme = UiKit.WindowTheme() };
+            var root = new Control { MouseFilter = Control.MouseFilterEnum.Stop, Theme = UiKit.WindowTheme() };
             root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
             // Clicking outside the panel just backs out.
             root.GuiInput += e =>
@@ -503,11 +503,11 @@ internal static class MapTimelines
             AddChild(root);
             _root = root;
 
-            var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Stop };
+            var panel = new PanelContainer { MouseFilter = Control.MouseFilterEnum.Stop };
             panel.AddThemeStyleboxOverride("panel",
                 UiKit.Box(UiKit.WindowPanel, StsColors.gold, 2, 10, 18, 14));
             root.AddChild(panel);
-            var col = new VBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+            var col = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
             col.AddThemeConstantOverride("separation", 8);
             panel.AddChild(col);
             col.AddChild(UiKit.Text("Rewind to", 22, StsColors.gold));
@@ -516,7 +516,7 @@ internal static class MapTimelines
             foreach (var spot in spots.Take(8))
             {
                 var cp = spot.Checkpoint;
-                var line = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+                var line = new HBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore };
                 line.AddThemeConstantOverride("separation", 12);
                 col.AddChild(line);
                 var go = new Button
@@ -537,7 +537,7 @@ internal static class MapTimelines
                     var fresh = CheckpointStore.LoadRun(run.StartTime);
                     var target = fresh?.Find(cp.Seq);
                     if (fresh != null && target != null)
-                        Rewinder.Begin(fresh, target, restoreToTown: false);
+                        Rewinder.Begin(fresh, target);
                 };
                 line.AddChild(go);
                 line.AddChild(UiKit.Text(Describe(spot), 18,

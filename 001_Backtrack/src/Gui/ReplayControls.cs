@@ -236,9 +236,9 @@ public sealed partial class ReplayControls : CanvasLayer
 			: viewer.Turn != 0 ? $"Turn {viewer.Turn} of {viewer.TotalTurns}" : "Start";
 
 		bool playing = viewer.State == ReplayViewer.Phase.Playing && viewer.Target == null;
-		// The `or` belongs to the pattern, so this reads (Paused or Arrived) and no skip target.
-		// Restart, previous turn and seat switching are allowed only then.
-		bool idle = viewer.State is ReplayViewer.Phase.Paused or ReplayViewer.Phase.Arrived && viewer.Target == null;
+		// The `or` belongs to the pattern, so this reads (Playing or Ended) and no skip target, as the
+		// viewer's own guards accept. Restart, previous turn and seat switching are allowed only then.
+		bool idle = viewer.State is ReplayViewer.Phase.Playing or ReplayViewer.Phase.Ended && viewer.Target == null;
 
 		_restart.Disabled = !idle;
 		// At turn 0 there is no earlier turn to go back to.

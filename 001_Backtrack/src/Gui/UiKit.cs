@@ -100,7 +100,7 @@ internal static class UiKit
         return s;
     }
 
-    public static Label Text(string text, int size, Color color, HorizontalAlignment align = HorizontalAlignment.Left, float minWidth = 0)
+    public static Label Text(string text, int size, Color color, HorizontalAlignment align = HorizontalAlignment.Left, float width = 0)
     {
         var l = new Label
         {
@@ -108,7 +108,7 @@ internal static class UiKit
             HorizontalAlignment = align,
             VerticalAlignment = VerticalAlignment.Center,
             MouseFilter = Control.MouseFilterEnum.Ignore,
-            CustomMinimumSize = new Vector2(minWidth, 0),
+            CustomMinimumSize = new Vector2(width, 0),
         };
         l.AddThemeFontSizeOverride("font_size", size);
         l.AddThemeColorOverride("font_color", color);
@@ -116,7 +116,7 @@ internal static class UiKit
     }
 
     /// <summary>The game's own theme look for our windows: real font, themed buttons and scrollbars.</summary>
-    public static Theme WindowTheme(Font font)
+    public static Theme WindowTheme(Font? font = null)
     {
         var theme = new Theme();
         // A null font, as FontFrom returns when no Label is found, keeps Godot's default font.
