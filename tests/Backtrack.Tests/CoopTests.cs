@@ -1,0 +1,81 @@
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Backtrack.Tests;
+
+/// <summary>Two games joined over loopback play one co-op run, and Backtrack takes the friend along.</summary>
+public sealed class CoopTests
+{
+    [Fact]
+    public void Two_games_play_one_run_and_the_hosts_undo_and_turn_down_reach_the_friend()
+    {
+        int port = FreePort();
+        using var host = new Game(null, "--name", "Hosty", "--id", "1");
+        using var friend = new Game(null, "--name", "Clio", "--id", "2");
+        host.Do($"host {port}");
+        friend.Do($"join {port}");
+        Until(friend, "[Lobby] The co-op run started at");
+        // Each Backtrack has greeted the other, so the host's undo can be carried out in place.
+        Until(host, "[Backtrack] Co-op: Clio runs Spire Save Manager 0.6.0 (protocol 6)");
+        Until(friend, "[Backtrack] Co-op: Hosty runs Spire Save Manager 0.6.0 (protocol 6)");
+
+        // The host's travel and both players' choices reach the other side.
+        host.Do("next");
+        Until(friend, "Entering Ancient");
+        host.Do("choose 1");
+        friend.Do("choose 1");
+        Until(host, "Clio (2) took");
+        host.Do("enter fight");
+        Until(friend, "Entering Monster");
+        host.Do("play 1 1");
+        friend.Do("play 1 1");
+        Same(host, friend);
+        foreach (var game in new[] { host, friend })
+            Assert.True(File.Exists(Path.Combine(game.User, "profile1", "saves", "current_run_mp.save")));
+
+        // A friend's ask that the host turns down comes back to the friend as a notice.
+        Until(friend, "Undo", () => friend.Screen());
+        friend.Do("press BacktrackUndoMove");
+        Until(host, "Clio asks to undo");
+        host.Do("press RequestTurnDown");
+        Until(friend, "The host said no.", () => friend.Screen());
+
+        // The host's undo puts both games back at the start of the turn.
+        host.Do("press BacktrackUndoTurn");
+        Until(host, "[Backtrack] Clio followed #");
+        Until(friend, "[Backtrack] Back at Turn 1");
+        Assert.Contains("energy 3 draw 5 discard 0", Same(host, friend));
+    }
+
+    /// <summary>The fight as both games show it, once the other side's moves have arrived.</summary>
+    static string Same(Game a, Game b)
+    {
+        string Fight(Game game) => string.Join("\n", game.Do("fight").Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("fight:")).TakeLast(3));
+        var until = DateTime.UtcNow.AddSeconds(20);
+        string left, right;
+        while ((left = Fight(a)) != (right = Fight(b)) && DateTime.UtcNow < until) Thread.Sleep(200);
+        Assert.Equal(left, right);
+        return left;
+    }
+
+    /// <summary>Waits until the game has said <paramref name="text"/> (or shows it, when a look is given).</summary>
+    static void Until(Game game, string text, Func<string>? look = null)
+    {
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (!(look?.Invoke() ?? game.Output).Contains(text))
+        {
+            if (DateTime.UtcNow > until) Assert.Fail($"Never saw \"{text}\":\n{game.Output}");
+            Thread.Sleep(100);
+        }
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
