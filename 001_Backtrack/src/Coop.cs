@@ -42,7 +42,7 @@ internal static class Coop
     }
 
     /// <summary>
-    /// The protocol a hello carries: the Spire Save Manager release it came in, in tenths, so 6 is 0.6.
+    /// The protocol a hello carries: the Backtrack release it came in, in tenths, so 6 is 0.6.
     /// Fights undo in place from 0.3 on; fights that an event started need 0.6, which picks the event's
     /// options again on the friend's side.
     /// </summary>
@@ -287,12 +287,12 @@ internal static class Coop
             if (Versions.TryGetValue(friend, out var version))
             {
                 if (version >= needed) continue;
-                why = $"{Name(friend)} needs Spire Save Manager {Release(needed)} or later";
+                why = $"{Name(friend)} needs Backtrack {Release(needed)} or later";
                 return false;
             }
             why = Unanswered(friend) is { } waited
-                ? $"{Name(friend)}'s Spire Save Manager hasn't answered yet ({waited:0}s)"
-                : $"{Name(friend)} doesn't have Spire Save Manager {Release(needed)} or later";
+                ? $"{Name(friend)}'s Backtrack hasn't answered yet ({waited:0}s)"
+                : $"{Name(friend)} doesn't have Backtrack {Release(needed)} or later";
             return false;
         }
         return true;
@@ -566,7 +566,7 @@ internal static class Coop
                 Versions[who] = message.protocol;
                 Waiting.Remove(who);
                 // Hellos cross when both sides greet at once, so each answer may come twice.
-                if (!known) Log.Info($"[Backtrack] Co-op: {Name(sender)} runs Spire Save Manager {message.text} (protocol {message.protocol})");
+                if (!known) Log.Info($"[Backtrack] Co-op: {Name(sender)} runs Backtrack {message.text} (protocol {message.protocol})");
                 if (kind == Kind.Hello)
                     Send(new zzBacktrackMessage { kind = (byte)Kind.Welcome, text = ModEntry.Version }, host ? sender : null);
                 // A friend who just answered is sent the undo state now rather than on the next change.

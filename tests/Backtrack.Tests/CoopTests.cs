@@ -17,8 +17,8 @@ public sealed class CoopTests
         friend.Do($"join {port}");
         Until(friend, "[Lobby] The co-op run started at");
         // Each Backtrack has greeted the other, so the host's undo can be carried out in place.
-        Until(host, "[Backtrack] Co-op: Clio runs Spire Save Manager 0.6.0 (protocol 6)");
-        Until(friend, "[Backtrack] Co-op: Hosty runs Spire Save Manager 0.6.0 (protocol 6)");
+        Until(host, "[Backtrack] Co-op: Clio runs Backtrack 0.6.0 (protocol 6)");
+        Until(friend, "[Backtrack] Co-op: Hosty runs Backtrack 0.6.0 (protocol 6)");
 
         // The host's travel and both players' choices reach the other side.
         host.Do("next");

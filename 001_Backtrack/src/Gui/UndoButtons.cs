@@ -433,8 +433,10 @@ public sealed partial class UndoButtons : Node
     // Visible, with no modal, overlay or capstone screen open over combat.
     private bool Unobstructed()
     {
+        // The combat UI that holds the turn button, not the button itself, which hides when there is
+        // no turn to undo while a move can still be redone.
         return _turnButton != null
-            && _turnButton.IsVisibleInTree()
+            && (_turnButton.GetParent() as CanvasItem)?.IsVisibleInTree() == true
             && NModalContainer.Instance?.OpenModal == null
             && NOverlayStack.Instance?.Peek() == null
             && NCapstoneContainer.Instance?.InUse != true;

@@ -1,4 +1,5 @@
 // Stands in for the game's co-op lobby (MegaCrit.Sts2.Core.Multiplayer.Game.Lobby): host a saved or new run, join it, and load it on every side.
+using MegaCrit.Sts2.Core.Entities.Multiplayer;
 using MegaCrit.Sts2.Core.Logging;
 using MegaCrit.Sts2.Core.Multiplayer.Serialization;
 using MegaCrit.Sts2.Core.Multiplayer.Transport;

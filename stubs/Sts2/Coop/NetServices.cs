@@ -2,6 +2,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Godot;
+using MegaCrit.Sts2.Core.Entities.Multiplayer;
 using MegaCrit.Sts2.Core.Logging;
 using MegaCrit.Sts2.Core.Multiplayer.Game;
 using MegaCrit.Sts2.Core.Multiplayer.Serialization;
@@ -25,17 +26,6 @@ public class NetSingleplayerGameService : INetGameService
     public void SendMessage<T>(T message, ulong peerId) where T : INetMessage { }
     public void RegisterMessageHandler<T>(MessageHandler<T> handler) where T : INetMessage, new() { }
     public void UnregisterMessageHandler<T>(MessageHandler<T> handler) where T : INetMessage, new() { }
-}
-
-/// <summary>A player connected to the host.</summary>
-public class NetClientData
-{
-    public ulong NetId { get; init; }
-    public string Name { get; init; } = "";
-
-    /// <summary>A joining player's name becomes the platform's name for that id.</summary>
-    internal static void Remember(ulong netId, string name) => PlatformUtil.RememberName(netId, name);
-    public override string ToString() => $"{Name} ({NetId})";
 }
 
 // The net service's own messages: joining, being welcomed or refused, and hearing of others.

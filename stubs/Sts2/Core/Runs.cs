@@ -569,6 +569,9 @@ namespace MegaCrit.Sts2.Core.Runs
         {
             if (_state is not { } state) return;
             if (!won) { EndRun(won: false, killedBy: room.Encounter?.Id); return; }
+            // A won fight counts in the profile's progress, as the game's own stats do (a replay too: the mod keeps it off the file).
+            SaveManager.Instance.Progress.FightsWon++;
+            SaveManager.Instance.SaveProgress();
             foreach (var p in state.Players)
             {
                 p.Gold += room.Encounter?.GoldReward ?? 0;

@@ -116,22 +116,23 @@ namespace MegaCrit.Sts2.Core.Saves
         public int Wins { get; set; }
         public int Losses { get; set; }
         public int Abandons { get; set; }
+        public int FightsWon { get; set; }
     }
 
     public sealed class ProgressState
     {
         public HashSet<string> SeenRelics { get; } = new();
         public HashSet<string> SeenPotions { get; } = new();
-        public int RunsStarted, Wins, Losses, Abandons;
+        public int RunsStarted, Wins, Losses, Abandons, FightsWon;
         public SerializableProgress ToSerializable() => new()
         {
             SeenRelics = SeenRelics.Order(StringComparer.Ordinal).ToList(),
             SeenPotions = SeenPotions.Order(StringComparer.Ordinal).ToList(),
-            RunsStarted = RunsStarted, Wins = Wins, Losses = Losses, Abandons = Abandons,
+            RunsStarted = RunsStarted, Wins = Wins, Losses = Losses, Abandons = Abandons, FightsWon = FightsWon,
         };
         public static ProgressState FromSerializable(SerializableProgress s, DeserializationContext context)
         {
-            var p = new ProgressState { RunsStarted = s.RunsStarted, Wins = s.Wins, Losses = s.Losses, Abandons = s.Abandons };
+            var p = new ProgressState { RunsStarted = s.RunsStarted, Wins = s.Wins, Losses = s.Losses, Abandons = s.Abandons, FightsWon = s.FightsWon };
             p.SeenRelics.UnionWith(s.SeenRelics);
             p.SeenPotions.UnionWith(s.SeenPotions);
             return p;
