@@ -20,6 +20,8 @@ public sealed class FightTests
         var said = game.Do("press BacktrackUndoTurn") + Until(game, "[Backtrack] Back at Turn 1 in");
         Assert.Contains("[Backtrack] Going back to Turn 1", said);
         Assert.Equal(start, Player(game.Do("fight")));
+        // No rendering device here: the screen isn't recorded, and the undo runs behind a plain curtain.
+        Assert.Contains("[Backtrack] No rewind on undo with this renderer", game.Output);
     }
 
     [Fact]
