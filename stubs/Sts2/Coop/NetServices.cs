@@ -427,7 +427,9 @@ public class NetClientGameService : NetSocketService
     public NetClientGameService(int port, ulong? netId = null) : base(netId)
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-        socket.Connect(IPAddress.Loopback, port);
+        // No host there: the pump that the base started goes with the service.
+        try { socket.Connect(IPAddress.Loopback, port); }
+        catch (SocketException) { StopPump(); throw; }
         _host = Wrap(socket);
         var join = new JoinMessage { netId = NetId, name = Name };
         var writer = new PacketWriter();
@@ -442,7 +444,8 @@ public class NetClientGameService : NetSocketService
 
     public override void Update()
     {
-        if (_gone) return;
+        // A join that found no host never got its link.
+        if (_gone || _host == null) return;
         foreach (var frame in Receive(_host))
         {
             if (Is<PeerMessage>(frame, out var peer, out _))
