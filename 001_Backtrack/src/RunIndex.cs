@@ -168,8 +168,10 @@ internal sealed class CheckpointInfo
                 .ToList();
         }
 
+        // The local player first, as the window's rows expect (it skips the first entry, shown
+        // on the line above); the others keep the save's order.
         if (independent)
-            info.Players = save.Players.Select(p => new CheckpointPlayer
+            info.Players = save.Players.OrderBy(p => ReferenceEquals(p, me) ? 0 : 1).Select(p => new CheckpointPlayer
             {
                 NetId = p.NetId,
                 Character = CharacterTitle(p.CharacterId),
