@@ -434,13 +434,7 @@ internal static class Coop
                 }, friend);
             }
 
-            await game.Transition.FadeOut(0.05f, "res://materials/transitions/fade_transition_mat.tres");
-            TurnRewinder.StopAudio();
-            // The same steps as a single-player undo, with the live connection kept in place.
-            runs.CleanUp(true);
-            game.RootSceneContainer.SetCurrentScene(new Control { Name = "BacktrackRewinding" });
-            await TurnRewinder.DrainOldFight();
-            await Rewinder.PendingSave();
+            await LeaveFight(game, runs);
             revive();
 
             var save = replay.serializableRun;
@@ -615,6 +609,20 @@ internal static class Coop
         _ = Guard("following the host's undo", () => FollowUndo(message));
     }
 
+    /// <summary>
+    /// The same steps as a single-player undo's teardown, on host and friend alike, with the live
+    /// connection kept in place.
+    /// </summary>
+    private static async Task LeaveFight(NGame game, RunManager runs)
+    {
+        await game.Transition.FadeOut(0.05f, "res://materials/transitions/fade_transition_mat.tres");
+        TurnRewinder.StopAudio();
+        runs.CleanUp(true);
+        game.RootSceneContainer.SetCurrentScene(new Control { Name = "BacktrackRewinding" });
+        await TurnRewinder.DrainOldFight();
+        await Rewinder.PendingSave();
+    }
+
     /// <summary>A friend leaves the run when the host starts a rewind, so the host's save is in place before anything reloads.</summary>
     private static async Task FollowRewindStart(string where)
     {
@@ -683,12 +691,7 @@ internal static class Coop
         try
         {
             CombatManager.Instance.Pause();
-            await game.Transition.FadeOut(0.05f, "res://materials/transitions/fade_transition_mat.tres");
-            TurnRewinder.StopAudio();
-            runs.CleanUp(true);
-            game.RootSceneContainer.SetCurrentScene(new Control { Name = "BacktrackRewinding" });
-            await TurnRewinder.DrainOldFight();
-            await Rewinder.PendingSave();
+            await LeaveFight(game, runs);
 
             var save = message.replay.serializableRun;
             var state = RunState.FromSerializable(save);
