@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Backtrack.Tests;
@@ -76,6 +77,16 @@ public sealed class CoopTests
         Assert.Equal(state, State(friend));
         Assert.Contains("peer 2 Clio", host.Do("peers"));
         Assert.Contains("connected=True", friend.Do("peers"));
+
+        // Each game lists itself first among a checkpoint's players: the window's rows show the
+        // first on a line of its own and the others after it.
+        foreach (var (game, me) in new[] { (host, 1), (friend, 2) })
+        {
+            var index = JsonNode.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(game.DataDir, "checkpoints"), "index.json", SearchOption.AllDirectories).Single()))!;
+            var parties = index["checkpoints"]!.AsArray().Select(c => c!["players"]).OfType<JsonArray>().ToList();
+            Assert.NotEmpty(parties);
+            Assert.All(parties, party => Assert.Equal(me, (int)party[0]!["net_id"]!));
+        }
     }
 
     [Fact]
