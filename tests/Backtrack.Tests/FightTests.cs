@@ -114,15 +114,8 @@ public sealed class FightTests
     static string Player(string said) =>
         said.Split('\n').Last(l => l.StartsWith("fight: turn")).Trim();
 
-    /// <summary>Runs frames until the game has printed <paramref name="text"/>; returns what it printed.</summary>
-    static string Until(Game game, string text)
-    {
-        var said = "";
-        for (int i = 0; i < 40 && !said.Contains(text); i++) said += game.Do("wait 30");
-        Assert.Contains(text, said);
-        // The fade back in and the curtain going up.
-        return said + game.Do("wait 90");
-    }
+    /// <summary>Runs frames until the game has printed <paramref name="text"/>, then lets the fade and the curtain finish.</summary>
+    static string Until(Game game, string text) => game.Until(text, 20) + game.Do("wait 90");
 
     static string? FightFile(Game game)
     {

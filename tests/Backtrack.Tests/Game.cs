@@ -63,6 +63,18 @@ public sealed class Game : IDisposable
         }
     }
 
+    /// <summary>
+    /// Lets frames run until the game has printed <paramref name="text"/> (or <paramref name="look"/>
+    /// shows it), and returns what it printed meanwhile.
+    /// </summary>
+    public string Until(string text, int seconds = 30, Func<string>? look = null)
+    {
+        var said = "";
+        for (int i = 0; i < seconds * 2 && !said.Contains(text); i++) said += Do("wait 30") + (look?.Invoke() ?? "");
+        Assert.Contains(text, said);
+        return said;
+    }
+
     /// <summary>The node tree as the screen shows it: visible nodes with their text.</summary>
     public string Screen() => Do("tree");
 

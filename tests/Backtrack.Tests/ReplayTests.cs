@@ -32,15 +32,6 @@ public sealed class ReplayTests
         catch { game.Dispose(); throw; }
     }
 
-    /// <summary>Runs frames until the program has printed <paramref name="text"/> (or the replay bar shows it); returns what it printed.</summary>
-    static string Until(Game game, string text, int seconds = 30, bool bar = false)
-    {
-        var said = "";
-        for (int i = 0; i < seconds * 2 && !said.Contains(text); i++) said += game.Do("wait 30") + (bar ? Bar(game) : "");
-        Assert.Contains(text, said);
-        return said;
-    }
-
     static string Bar(Game game) => game.Do("tree /root/BacktrackReplayControls");
 
     [Fact]
@@ -68,16 +59,16 @@ public sealed class ReplayTests
         using var game = Watching();
         var progress = Path.Combine(game.User, "profile1", "saves", "progress.save");
         var before = File.ReadAllBytes(progress);
-        Assert.Contains("Floor 2 · Slimes", Until(game, "Turn 1 of 2", 10, bar: true));
+        Assert.Contains("Floor 2 · Slimes", game.Until("Turn 1 of 2", 10, () => Bar(game)));
 
-        Until(game, "[Backtrack] Replay ended: Victory. Slimes fell in 2 turns.");
+        game.Until("[Backtrack] Replay ended: Victory. Slimes fell in 2 turns.");
         Assert.Contains("\"Victory\"", Bar(game));
         // The replayed win counted in a throwaway progress, never in the file; nor was it recorded again.
         Assert.Equal(before, File.ReadAllBytes(progress));
         Assert.Equal(1, Fights(game).GetArrayLength());
 
         Assert.Contains("[Backtrack] Leaving the replay", game.Do("key Escape"));
-        Until(game, "Modal opened: BacktrackScreen", 10);
+        game.Until("Modal opened: BacktrackScreen", 10);
         var screen = game.Screen();
         Assert.DoesNotContain("BacktrackReplayControls", screen);
         Assert.Contains("ReplaysTab (Button) \"Replays\" [on]", screen);
@@ -88,15 +79,15 @@ public sealed class ReplayTests
     public void Restart_and_previous_turn_can_be_pressed_while_playing_and_after_the_end()
     {
         using var game = Watching();
-        var bar = Until(game, "Turn 1 of 2", 10, bar: true);
+        var bar = game.Until("Turn 1 of 2", 10, () => Bar(game));
         Assert.Contains("ReplayRestart (Button) \"Restart\"\n", bar.ReplaceLineEndings("\n"));
         Assert.Contains("ReplayPrevious (Button) \"« Turn\"\n", bar.ReplaceLineEndings("\n"));
         Assert.DoesNotContain("can't be pressed", game.Do("press ReplayRestart"));
 
-        Until(game, "[Backtrack] Replay ended: Victory");
+        game.Until("[Backtrack] Replay ended: Victory");
         // « Turn after the end plays the last turn again, to the same end.
         Assert.DoesNotContain("can't be pressed", game.Do("press ReplayPrevious"));
-        Assert.Contains("Turn 2 of 2", Until(game, "[Backtrack] Replay ended: Victory") + Bar(game));
+        Assert.Contains("Turn 2 of 2", game.Until("[Backtrack] Replay ended: Victory") + Bar(game));
     }
 
     [Fact]
@@ -116,7 +107,7 @@ public sealed class ReplayTests
         File.WriteAllText(index, recorded);
         Directory.Delete(Path.Combine(game.DataDir, "checkpoints", "profile1"), true);
         game.Do("press CancelButton", "wait 10", "press BacktrackButton", "wait 10", "press ReplaysTab", "wait 10", "press RewindButton");
-        Until(game, "[Backtrack] Replay ended: Victory");
+        game.Until("[Backtrack] Replay ended: Victory");
         var bar = Bar(game);
         Assert.Contains("ReplayPlayOn (Button) \"Play from here\" [disabled]", bar);
         Assert.DoesNotContain("ReplayEndPlayOn", bar);
@@ -126,12 +117,12 @@ public sealed class ReplayTests
     public void Play_from_a_turn_takes_the_real_run_back_into_the_fight_at_that_turn()
     {
         using var game = Watching();
-        Until(game, "[Backtrack] Replay ended: Victory");
+        game.Until("[Backtrack] Replay ended: Victory");
         game.Do("press ReplayEndPlayOn");
         Assert.Contains("ReplayConfirmPlayOn (Button) \"Play from Turn 2\"", Bar(game));
 
         Assert.Contains("[Backtrack] Playing on from Turn 2 of the fight on floor 2", game.Do("press ReplayConfirmPlayOn"));
-        var said = Until(game, "[Backtrack] Back at Turn 2");
+        var said = game.Until("[Backtrack] Back at Turn 2");
         Assert.Contains("1 player(s), Singleplayer)", said);
         // At the fight's start checkpoint (99 gold, before the win), on turn 2 as it was recorded.
         Assert.Contains("floor 2, fight ENCOUNTER.SLIMES. Player: HP 60/70, gold 99", game.Do("state"));
