@@ -22,10 +22,22 @@ public sealed class XDisplay : IDisposable
             p.BeginOutputReadLine();
             var until = DateTime.UtcNow.AddSeconds(15);
             while (!p.HasExited && !File.Exists($"/tmp/.X11-unix/X{n}") && DateTime.UtcNow < until) Thread.Sleep(50);
+            // The socket comes before the server answers: wait until a client can open the display.
+            while (!p.HasExited && Run("xdotool", $":{n}", "getdisplaygeometry") != 0 && DateTime.UtcNow < until) Thread.Sleep(100);
             if (!p.HasExited && File.Exists($"/tmp/.X11-unix/X{n}")) { xvfb = p; Name = $":{n}"; return; }
             if (!p.HasExited) p.Kill();
         }
         throw new InvalidOperationException("Xvfb could not start");
+    }
+
+    static int Run(string file, string display, params string[] args)
+    {
+        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["DISPLAY"] = display;
+        using var p = Process.Start(psi)!;
+        p.WaitForExit();
+        return p.ExitCode;
     }
 
     public void Dispose() { xvfb.Kill(); xvfb.WaitForExit(5000); }
@@ -42,6 +54,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
     readonly XDisplay display;
     readonly string home = Directory.CreateTempSubdirectory("backtrack-home-").FullName;
     readonly List<Process> started = new();
+    readonly System.Collections.Concurrent.ConcurrentQueue<string> output = new();
     string InstallDir => Path.Combine(home, ".local/share/BackTrack");
     string Keys => Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion");
 
@@ -114,6 +127,8 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
         psi.Environment["DISPLAY"] = display.Name;
         foreach (var v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_DESKTOP_DIR", "MONO_REGISTRY_PATH" }) psi.Environment.Remove(v);
         var p = Process.Start(psi)!;
+        p.OutputDataReceived += (_, e) => { if (e.Data != null) output.Enqueue(e.Data); };
+        p.ErrorDataReceived += (_, e) => { if (e.Data != null) output.Enqueue(e.Data); };
         p.BeginErrorReadLine();
         p.BeginOutputReadLine();
         started.Add(p);
@@ -136,7 +151,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
             }
             Thread.Sleep(200);
         }
-        throw new Xunit.Sdk.XunitException($"no box '{title}'; windows: {string.Join(", ", seen)}");
+        throw new Xunit.Sdk.XunitException($"no box '{title}'; windows: {string.Join(", ", seen)}; setup printed:\n{string.Join("\n", output)}");
     }
 
     void Press(string window, string key) => Xdotool("windowfocus", "--sync", window, "key", key);
