@@ -339,10 +339,13 @@ namespace MegaCrit.Sts2.Core.Nodes.Screens.PauseMenu
         public void Open() { Visible = true; GetTree().Paused = false; }
         public void Close() => Visible = false;
 
-        /// <summary>Goes back to the main menu; the run stays as its last save has it (saved on entering and on finishing each room).</summary>
+        /// <summary>Goes back to the main menu; the run stays as its last save has it (saved on entering and on finishing each room), written again with the new times.</summary>
         public static async Task SaveAndQuit()
         {
             var game = NGame.Instance!;
+            var runs = RunManager.Instance;
+            if (runs.DebugOnlyGetState() is { } state && runs.ShouldSave && !runs.IsGameOver && runs.NetService.Type != MegaCrit.Sts2.Core.Multiplayer.Game.NetGameType.Replay)
+                SaveManager.Instance.SaveRunAgain(runs.IsMultiplayer, runs.RunTime, state.NumReloads);
             await game.Transition.FadeOut();
             await game.ReturnToMainMenu();
         }

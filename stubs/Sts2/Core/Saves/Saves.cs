@@ -203,6 +203,14 @@ namespace MegaCrit.Sts2.Core.Saves
             Saved?.Invoke();
         }
 
+        /// <summary>Save and Quit: the slot's run is written again, stamped with the quitting time, run time and reload count.</summary>
+        public void SaveRunAgain(bool multiplayer, long runTime, int numReloads)
+        {
+            if (LoadSlot(SlotPath(multiplayer)).SaveData is not { } save) return;
+            (save.SaveTime, save.RunTime, save.NumReloads) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), runTime, numReloads);
+            SaveRun(save, multiplayer);
+        }
+
         public ReadSaveResult<SerializableRun> LoadRunSave() => LoadSlot(SlotPath(false));
 
         public ReadSaveResult<SerializableRun> LoadAndCanonicalizeMultiplayerRunSave(ulong localPlayerId)
