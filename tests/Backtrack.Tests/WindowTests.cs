@@ -176,4 +176,73 @@ public sealed class WindowTests
         }
         finally { Directory.Delete(mods, true); }
     }
+
+    [Fact]
+    public void After_death_the_game_over_screen_rewinds_the_run_back_alive()
+    {
+        using var game = new Game();
+        Assert.DoesNotContain("BacktrackButton", game.Screen()); // a fresh start has no runs to go back in
+        game.Do([.. Start, "die", "wait 5"]);
+        var history = Path.Combine(game.User, "profile1", "saves", "history");
+        Assert.Single(Directory.GetFiles(history));
+        Assert.Matches(@"GameOverScreen[\s\S]*BacktrackButton \(NButton\)\s+Label \(MegaLabel\) ""Backtrack""", game.Screen());
+
+        game.Do("press /root/Game/RootSceneContainer/Run/GameOverScreen/Ui/BacktrackButton", "wait 20");
+        PressRow(game, "Ancient · done");
+        var said = game.Do("press RewindButton", "wait 150", "state", "tree");
+        Assert.Contains("act 1, floor 1, event EVENT.ELDER (done). Player: HP 70/70", said);
+        Assert.DoesNotContain("GameOverScreen", said);
+        // The finished run's history entry leaves the game's history: the run is no longer over.
+        Assert.Empty(Directory.GetFiles(history));
+    }
+
+    [Fact]
+    public void A_checkpoint_the_game_reads_as_its_backup_instead_is_rolled_back_to_the_main_menu()
+    {
+        using var game = new Game();
+        game.Do([.. Start, "pause", "press BacktrackButton", "wait 20"]);
+        var index = Index(game);
+        var runDir = Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", "profile1")).Single();
+        var file = Path.Combine(runDir, index.GetProperty("checkpoints")[2].GetProperty("file").GetString()!);
+        string json;
+        using (var read = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress))) json = read.ReadToEnd();
+        // Still this run's JSON, but the game can't read it, so it falls back to current_run.save.backup.
+        json = Regex.Replace(json, "\"save_time\": \\d+", "\"save_time\": 1").Replace("\"current_act_index\": 0", "\"current_act_index\": \"x\"");
+        using (var write = new StreamWriter(new GZipStream(File.Create(file), CompressionLevel.Fastest))) write.Write(json);
+        var slot = Path.Combine(game.User, "profile1", "saves", "current_run.save");
+        var saved = File.ReadAllText(slot);
+
+        PressRow(game, "Ancient · done");
+        var said = game.Do("press RewindButton", "wait 90", "tree", "state");
+        Assert.Contains("[Backtrack] Rolled back the failed rewind", said);
+        Assert.Contains("ErrorPopup (NErrorPopup)", said);
+        Assert.Contains("\"Backtrack\"", said[said.IndexOf("ErrorPopup (NErrorPopup)")..]);
+        Assert.Contains("didn't work, so your saves were left as they were.\\n\\nThe game couldn't read the checkpoint and fell back to its backup save.", said);
+        Assert.Contains("No run. Saved run: yes.", said);
+        Assert.Equal(saved, File.ReadAllText(slot));
+        Assert.Equal(index.GetProperty("head").GetInt32(), Index(game).GetProperty("head").GetInt32());
+    }
+
+    [Fact]
+    public void A_pinned_merchant_shows_its_recorded_stock()
+    {
+        using var game = new Game();
+        game.Do("new 69F6870FEDB7E37A", "next", "choose 1");
+        var path = Path.Combine(Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", "profile1")).Single(), "index.json");
+        var index = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!;
+        // A pin for another map point comes first; only the one at the shop's (2,1) applies.
+        index["pinned_shops"] = System.Text.Json.Nodes.JsonNode.Parse("""
+            [{"act_index":0,"col":1,"row":1,"cards":[{"id":"CARD.QUICK_JAB","cost":1}],"colorless":[],"relics":[],"potions":[]},
+             {"act_index":0,"col":2,"row":1,"cards":[{"id":"CARD.CLEAVE","cost":7,"on_sale":true},{"id":"CARD.BULWARK","cost":45}],
+              "colorless":[{"id":"CARD.FLASH","cost":9}],"relics":[{"id":"RELIC.OLD_COIN","cost":11}],"potions":[{"id":"POTION.HEALTH_POTION","cost":3}]}]
+            """);
+        File.WriteAllText(path, index.ToJsonString());
+
+        var said = game.Do("next 2", "tree");
+        Assert.Contains("[Backtrack] Restored the recorded stock of the merchant at act 1 (2,1)", said);
+        foreach (var item in new[] { "1. Cleave (sale) - 7g", "2. Bulwark - 45g", "3. Strike (sale) - 25g", "4. Flash - 9g",
+                                     "5. Old Coin - 11g", "6. Whetstone - 150g", "7. Health Potion - 3g", "8. Block Potion - 50g" })
+            Assert.Contains($"\"{item}\"", said);
+        Assert.DoesNotContain("Quick Jab", said);
+    }
 }
