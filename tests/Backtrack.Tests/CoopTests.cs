@@ -60,18 +60,13 @@ public sealed class CoopTests
         host.Do("next");
         Until(friend, ", floor 2");
 
-        host.Do("pause", "press BacktrackButton", "wait 20");
-        var lines = host.Screen().Split('\n');
-        int at = Array.FindIndex(lines, l => l.Contains("\"Ancient · done\""));
-        host.Do("press " + lines.Take(at).Last(l => l.Contains("(PanelContainer)")).Trim().Split(' ')[0]);
         // In place, not "via lobby".
-        Assert.Contains("RewindButton (Button) \"Rewind to Floor 1\"\n", host.Screen());
+        Assert.Contains("RewindButton (Button) \"Rewind to Floor 1\"\n", PickFloor1(host));
         host.Do("press RewindButton");
         Until(host, "[Backtrack] Rewinding to Floor 1 (Ancient · done): done for everyone");
         Assert.Contains("[Backtrack] Clio followed #", host.Output);
         Until(friend, "[Backtrack] Followed the host back to Floor 1 (Ancient · done)");
 
-        string State(Game game) => game.Do("state").Split('\n').Single(l => l.StartsWith("Run "));
         var state = State(host);
         Assert.Matches(@"act 1, floor 1, event \S+ \(done\)", state);
         Assert.Equal(state, State(friend));
@@ -117,20 +112,110 @@ public sealed class CoopTests
         Assert.DoesNotContain("BacktrackRequestPrompt", host.Do("wait 2", "tree"));
     }
 
+    [Fact]
+    public void A_friend_without_Backtrack_never_greets_so_the_hosts_rewind_goes_through_the_lobby()
+    {
+        using var host = new Game(null, "--name", "Hosty", "--id", "1");
+        var noMods = Directory.CreateDirectory(Path.Combine(host.User, "no-mods")).FullName;
+        using var friend = new Game(null, "--name", "Clio", "--id", "2", "--mods", noMods);
+        int port = Join(host, friend, greet: false);
+        var greeted = DateTime.UtcNow;
+        host.Do("next");
+        Until(friend, ", floor 2");
+        // Past the hello's 10 s, the silent friend counts as having no Backtrack.
+        var left = TimeSpan.FromSeconds(11) - (DateTime.UtcNow - greeted);
+        if (left > TimeSpan.Zero) Thread.Sleep(left);
+        var screen = PickFloor1(host);
+        Assert.DoesNotContain("Clio runs Backtrack", host.Output);
+        Assert.Contains("RewindButton (Button) \"Rewind to Floor 1 via lobby\"\n", screen);
+        host.Do("press RewindButton");
+        Until(host, "[Lobby] Hosting the co-op run started at");
+        Assert.Contains("through the lobby: Clio doesn't have Backtrack 0.3 or later", host.Output);
+
+        // The friend's game is just left by its host, and joins the reopened lobby again.
+        Until(friend, "The host left");
+        friend.Do($"join {port}");
+        Until(host, "is loaded (Host 1)");
+        Until(friend, "act 1, floor 1, event", () => State(friend));
+        Assert.Matches(@"act 1, floor 1, event \S+ \(done\)", State(host));
+        Assert.Equal(State(host), State(friend));
+    }
+
+    [Fact]
+    public void Friends_who_may_never_undo_get_nothing_to_ask_with()
+    {
+        var user = Directory.CreateTempSubdirectory("backtrack-user-").FullName;
+        Directory.CreateDirectory(Path.Combine(user, "mods", "Backtrack"));
+        File.WriteAllText(Path.Combine(user, "mods", "Backtrack", "config.json"), "{\"friends_can_undo\": \" Never \"}");
+        using var host = new Game(user, "--name", "Hosty", "--id", "1");
+        using var friend = new Game(null, "--name", "Clio", "--id", "2");
+        Join(host, friend);
+        Assert.Contains("\"friends_can_undo\": \"never\"", File.ReadAllText(Path.Combine(host.DataDir, "config.json")));
+        host.Do("enter fight");
+        Until(friend, "Entering Monster");
+        friend.Do("play 1 1");
+        Same(host, friend);
+        // The host could undo the friend's move, but its mirrored state tells the friend it may not ask.
+        Until(host, "BacktrackUndoMove (", () => host.Screen());
+        friend.Do("wait 60", "key Z ctrl", "wait 30");
+        Assert.DoesNotContain("BacktrackUndoMove (", friend.Screen());
+        Assert.DoesNotContain("Clio asks to undo", host.Output);
+    }
+
+    [Fact]
+    public void Always_allow_carries_the_ask_out_and_the_friends_next_ask_needs_no_prompt()
+    {
+        using var host = new Game(null, "--name", "Hosty", "--id", "1");
+        using var friend = new Game(null, "--name", "Clio", "--id", "2");
+        Join(host, friend);
+        host.Do("enter fight");
+        Until(friend, "Entering Monster");
+        friend.Do("play 1 1");
+        Same(host, friend);
+        Until(friend, "BacktrackUndoMove (", () => friend.Screen());
+        friend.Do("press BacktrackUndoMove");
+        Until(host, "Clio wants to undo ", () => host.Screen());
+        host.Do("press RequestAlwaysAllow");
+        Until(host, "[Backtrack] Clio followed #1");
+        Assert.Contains("\"friends_can_undo\": \"always\"", File.ReadAllText(Path.Combine(host.DataDir, "config.json")));
+
+        // The next ask is carried out at once; the host is only told.
+        Until(friend, "BacktrackRedoMove (", () => friend.Screen());
+        friend.Do("press BacktrackRedoMove");
+        Until(friend, "The host will redo ", () => friend.Screen());
+        Until(host, "Clio asked to redo ", () => host.Screen());
+        Until(host, "[Backtrack] Clio followed #2");
+        Assert.Matches("player 2 .* discard 1 ", Same(host, friend));
+    }
+
     /// <summary>Hosts a co-op run, joins it, waits for both Backtracks' greetings and takes both past the Ancient.</summary>
-    static void Join(Game host, Game friend)
+    static int Join(Game host, Game friend, bool greet = true)
     {
         int port = FreePort();
         host.Do($"host {port}");
         friend.Do($"join {port}");
-        Until(host, "[Backtrack] Co-op: Clio runs Backtrack");
-        Until(friend, "[Backtrack] Co-op: Hosty runs Backtrack");
+        Until(friend, "[Lobby] The co-op run started at");
+        if (greet) Until(host, "[Backtrack] Co-op: Clio runs Backtrack");
+        if (greet) Until(friend, "[Backtrack] Co-op: Hosty runs Backtrack");
         host.Do("next");
         Until(friend, "Entering Ancient");
         host.Do("choose 1");
         friend.Do("choose 1");
         Until(host, "Clio (2) took");
+        return port;
     }
+
+    /// <summary>Opens the host's window on the checkpoint after the Ancient, and returns the screen.</summary>
+    static string PickFloor1(Game host)
+    {
+        host.Do("pause", "press BacktrackButton", "wait 20");
+        var lines = host.Screen().Split('\n');
+        int at = Array.FindIndex(lines, l => l.Contains("\"Ancient · done\""));
+        host.Do("press " + lines.Take(at).Last(l => l.Contains("(PanelContainer)")).Trim().Split(' ')[0]);
+        return host.Screen();
+    }
+
+    static string State(Game game) => game.Do("state").Split('\n').Single(l => l.StartsWith("Run "));
 
     /// <summary>The fight as both games show it, once the other side's moves have arrived.</summary>
     static string Same(Game a, Game b)
