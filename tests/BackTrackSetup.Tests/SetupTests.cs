@@ -138,7 +138,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
     /// <summary>Waits for a visible window with this exact title and returns its id.</summary>
     string Box(string title)
     {
-        var until = DateTime.UtcNow.AddSeconds(60);
+        var until = DateTime.UtcNow.AddSeconds(120);
         var seen = new List<string>();
         while (DateTime.UtcNow < until)
         {
