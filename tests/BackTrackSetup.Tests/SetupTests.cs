@@ -23,21 +23,23 @@ public sealed class XDisplay : IDisposable
             var until = DateTime.UtcNow.AddSeconds(15);
             while (!p.HasExited && !File.Exists($"/tmp/.X11-unix/X{n}") && DateTime.UtcNow < until) Thread.Sleep(50);
             // The socket comes before the server answers: wait until a client can open the display.
-            while (!p.HasExited && Run("xdotool", $":{n}", "getdisplaygeometry") != 0 && DateTime.UtcNow < until) Thread.Sleep(100);
+            while (!p.HasExited && Xdotool($":{n}", "getdisplaygeometry").Exit != 0 && DateTime.UtcNow < until) Thread.Sleep(100);
             if (!p.HasExited && File.Exists($"/tmp/.X11-unix/X{n}")) { xvfb = p; Name = $":{n}"; return; }
             if (!p.HasExited) p.Kill();
         }
         throw new InvalidOperationException("Xvfb could not start");
     }
 
-    static int Run(string file, string display, params string[] args)
+    /// <summary>Runs xdotool on a display; returns its exit code and what it printed.</summary>
+    public static (int Exit, string Output) Xdotool(string display, params string[] args)
     {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo("xdotool") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["DISPLAY"] = display;
         using var p = Process.Start(psi)!;
+        string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
-        return p.ExitCode;
+        return (p.ExitCode, output);
     }
 
     public void Dispose() { xvfb.Kill(); xvfb.WaitForExit(5000); }
@@ -156,16 +158,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
 
     void Press(string window, string key) => Xdotool("windowfocus", "--sync", window, "key", key);
 
-    string Xdotool(params string[] args)
-    {
-        var psi = new ProcessStartInfo("xdotool") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        psi.Environment["DISPLAY"] = display.Name;
-        using var p = Process.Start(psi)!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
+    string Xdotool(params string[] args) => XDisplay.Xdotool(display.Name, args).Output;
 
     /// <summary>The values Mono's registry keeps for a key under CurrentVersion: name → (type, text).</summary>
     Dictionary<string, (string, string)> Values(string key)
