@@ -90,14 +90,8 @@ public sealed class CoopTests
         using var host = new Game(null, "--name", "Hosty", "--id", "1");
         using var friend = new Game(null, "--name", "Clio", "--id", "2");
         Join(host, friend);
-        host.Do("enter fight");
-        Until(friend, "Entering Monster");
-        // Only the friend plays, so its undo button shows once the host's mirrored state has that move.
-        friend.Do("play 1 1");
-        Assert.Matches("player 2 .* discard 1 ", Same(host, friend));
-        Until(friend, "BacktrackUndoMove", () => friend.Screen());
-        friend.Do("press BacktrackUndoMove");
-        Until(host, "Clio wants to undo ", () => host.Screen());
+        Assert.Matches("player 2 .* discard 1 ", FriendPlays(host, friend));
+        FriendAsksToUndo(host, friend);
         host.Do("press RequestAllow");
         Until(host, "[Backtrack] Clio followed #");
         Until(friend, "[Backtrack] Back at Turn 1");
@@ -144,17 +138,11 @@ public sealed class CoopTests
     [Fact]
     public void Friends_who_may_never_undo_get_nothing_to_ask_with()
     {
-        var user = Directory.CreateTempSubdirectory("backtrack-user-").FullName;
-        Directory.CreateDirectory(Path.Combine(user, "mods", "Backtrack"));
-        File.WriteAllText(Path.Combine(user, "mods", "Backtrack", "config.json"), "{\"friends_can_undo\": \" Never \"}");
-        using var host = new Game(user, "--name", "Hosty", "--id", "1");
+        using var host = new Game(Game.UserWithSettings("{\"friends_can_undo\": \" Never \"}"), "--name", "Hosty", "--id", "1");
         using var friend = new Game(null, "--name", "Clio", "--id", "2");
         Join(host, friend);
         Assert.Contains("\"friends_can_undo\": \"never\"", File.ReadAllText(Path.Combine(host.DataDir, "config.json")));
-        host.Do("enter fight");
-        Until(friend, "Entering Monster");
-        friend.Do("play 1 1");
-        Same(host, friend);
+        FriendPlays(host, friend);
         // The host could undo the friend's move, but its mirrored state tells the friend it may not ask.
         Until(host, "BacktrackUndoMove (", () => host.Screen());
         friend.Do("wait 60", "key Z ctrl", "wait 30");
@@ -168,13 +156,8 @@ public sealed class CoopTests
         using var host = new Game(null, "--name", "Hosty", "--id", "1");
         using var friend = new Game(null, "--name", "Clio", "--id", "2");
         Join(host, friend);
-        host.Do("enter fight");
-        Until(friend, "Entering Monster");
-        friend.Do("play 1 1");
-        Same(host, friend);
-        Until(friend, "BacktrackUndoMove (", () => friend.Screen());
-        friend.Do("press BacktrackUndoMove");
-        Until(host, "Clio wants to undo ", () => host.Screen());
+        FriendPlays(host, friend);
+        FriendAsksToUndo(host, friend);
         host.Do("press RequestAlwaysAllow");
         Until(host, "[Backtrack] Clio followed #1");
         Assert.Contains("\"friends_can_undo\": \"always\"", File.ReadAllText(Path.Combine(host.DataDir, "config.json")));
@@ -203,6 +186,28 @@ public sealed class CoopTests
         friend.Do("choose 1");
         Until(host, "Clio (2) took");
         return port;
+    }
+
+    /// <summary>
+    /// The host enters a fight and only the friend plays a card; returns the fight once both show it.
+    /// </summary>
+    static string FriendPlays(Game host, Game friend)
+    {
+        host.Do("enter fight");
+        Until(friend, "Entering Monster");
+        friend.Do("play 1 1");
+        return Same(host, friend);
+    }
+
+    /// <summary>
+    /// The friend asks to undo its move: its undo button shows once the host's mirrored state has
+    /// that move; waits until the host's prompt asks.
+    /// </summary>
+    static void FriendAsksToUndo(Game host, Game friend)
+    {
+        Until(friend, "BacktrackUndoMove (", () => friend.Screen());
+        friend.Do("press BacktrackUndoMove");
+        Until(host, "Clio wants to undo ", () => host.Screen());
     }
 
     /// <summary>Opens the host's window on the checkpoint after the Ancient, and returns the screen.</summary>

@@ -75,6 +75,15 @@ public sealed class Game : IDisposable
         return said;
     }
 
+    /// <summary>A new user:// folder whose Backtrack settings file holds this text; returns the folder.</summary>
+    public static string UserWithSettings(string text)
+    {
+        var user = Directory.CreateTempSubdirectory("backtrack-user-").FullName;
+        Directory.CreateDirectory(Path.Combine(user, "mods", "Backtrack"));
+        File.WriteAllText(Path.Combine(user, "mods", "Backtrack", "config.json"), text);
+        return user;
+    }
+
     /// <summary>The node tree as the screen shows it: visible nodes with their text.</summary>
     public string Screen() => Do("tree");
 

@@ -31,11 +31,8 @@ public sealed class StartTests
     [Fact]
     public void A_settings_file_it_cannot_read_is_left_alone_and_the_defaults_are_used()
     {
-        var user = Directory.CreateTempSubdirectory("backtrack-user-").FullName;
-        var file = Path.Combine(user, "mods", "Backtrack", "config.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, "{ not json");
-        using var game = new Game(user);
+        using var game = new Game(Game.UserWithSettings("{ not json"));
+        var file = Path.Combine(game.DataDir, "config.json");
         Assert.Contains("[Backtrack] Could not read", game.Do("state"));
         Assert.Equal("{ not json", File.ReadAllText(file));
     }
@@ -43,11 +40,9 @@ public sealed class StartTests
     [Fact]
     public void The_settings_are_mended_at_start_and_rule_the_profile_and_the_checkpoints()
     {
-        var user = Directory.CreateTempSubdirectory("backtrack-user-").FullName;
-        var file = Path.Combine(user, "mods", "Backtrack", "config.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, """{ "use_main_profile": false, "runs_to_keep": 0, "max_checkpoints_per_run": 3, "rewind_vhs_look": 2.5, "friends_can_undo": "sometimes" }""");
+        var user = Game.UserWithSettings("""{ "use_main_profile": false, "runs_to_keep": 0, "max_checkpoints_per_run": 3, "rewind_vhs_look": 2.5, "friends_can_undo": "sometimes" }""");
         using var game = new Game(user);
+        var file = Path.Combine(game.DataDir, "config.json");
         Assert.Contains("[Backtrack] use_main_profile is off: saves stay in the modded profile.", game.Do("new", "next"));
         Assert.True(File.Exists(Path.Combine(user, "modded", "profile1", "saves", "current_run.save")));
         var config = JsonDocument.Parse(File.ReadAllText(file)).RootElement;

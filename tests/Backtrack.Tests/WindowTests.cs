@@ -30,6 +30,17 @@ public sealed class WindowTests
     static JsonElement Index(Game game, string profile = "profile1") => JsonDocument.Parse(File.ReadAllText(
         Path.Combine(Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", profile)).Single(), "index.json"))).RootElement;
 
+    /// <summary>Rewrites the save JSON in the run's third checkpoint file (the row "Ancient · done").</summary>
+    static void RewriteThirdCheckpoint(Game game, Func<string, string> change)
+    {
+        var runDir = Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", "profile1")).Single();
+        var file = Path.Combine(runDir, Index(game).GetProperty("checkpoints")[2].GetProperty("file").GetString()!);
+        string json;
+        using (var read = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress))) json = read.ReadToEnd();
+        using var write = new StreamWriter(new GZipStream(File.Create(file), CompressionLevel.Fastest));
+        write.Write(change(json));
+    }
+
     [Fact]
     public void From_the_main_menu_rewinds_a_saved_run_to_an_earlier_checkpoint()
     {
@@ -62,12 +73,7 @@ public sealed class WindowTests
         using var game = new Game();
         game.Do([.. Start, "savequit", "press BacktrackButton", "wait 20"]);
         var index = Index(game);
-        var runDir = Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", "profile1")).Single();
-        var file = Path.Combine(runDir, index.GetProperty("checkpoints")[2].GetProperty("file").GetString()!);
-        string json;
-        using (var read = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress))) json = read.ReadToEnd();
-        using (var write = new StreamWriter(new GZipStream(File.Create(file), CompressionLevel.Fastest)))
-            write.Write(json.Replace($"\"start_time\": {index.GetProperty("start_time")}", "\"start_time\": 12345"));
+        RewriteThirdCheckpoint(game, json => json.Replace($"\"start_time\": {index.GetProperty("start_time")}", "\"start_time\": 12345"));
         var slot = Path.Combine(game.User, "profile1", "saves", "current_run.save");
         var saved = File.ReadAllText(slot);
 
@@ -202,13 +208,8 @@ public sealed class WindowTests
         using var game = new Game();
         game.Do([.. Start, "pause", "press BacktrackButton", "wait 20"]);
         var index = Index(game);
-        var runDir = Directory.GetDirectories(Path.Combine(game.DataDir, "checkpoints", "profile1")).Single();
-        var file = Path.Combine(runDir, index.GetProperty("checkpoints")[2].GetProperty("file").GetString()!);
-        string json;
-        using (var read = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress))) json = read.ReadToEnd();
         // Still this run's JSON, but the game can't read it, so it falls back to current_run.save.backup.
-        json = Regex.Replace(json, "\"save_time\": \\d+", "\"save_time\": 1").Replace("\"current_act_index\": 0", "\"current_act_index\": \"x\"");
-        using (var write = new StreamWriter(new GZipStream(File.Create(file), CompressionLevel.Fastest))) write.Write(json);
+        RewriteThirdCheckpoint(game, json => Regex.Replace(json, "\"save_time\": \\d+", "\"save_time\": 1").Replace("\"current_act_index\": 0", "\"current_act_index\": \"x\""));
         var slot = Path.Combine(game.User, "profile1", "saves", "current_run.save");
         var saved = File.ReadAllText(slot);
 
