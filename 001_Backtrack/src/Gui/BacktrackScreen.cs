@@ -333,6 +333,9 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         _abandonedToggle.Toggled += on =>
         {
             _showAbandoned = on;
+            _abandonedToggle.Text = on
+                ? "Hide abandoned timelines"
+                : $"Show abandoned timelines ({_run!.Checkpoints.Count - _run.CurrentTimeline().Count})";
             // Showing abandoned checkpoints changes which rows exist, so the list is rebuilt
             // rather than restyled.
             RebuildList();
@@ -1412,12 +1415,13 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
             // otherwise it selects the row.
             if (e.IsActionPressed("ui_accept"))
             {
-                // Rows are matched to the selection by reference. The restart row's sentinel and
+                // Rows are matched to the selection by reference, a pick by value because a rebuild
+                // makes a new choice for the same offer. The restart row's sentinel and
                 // the saved fight need their flags checked too: nothing else holds the sentinel,
                 // and _saved stays set while a checkpoint is the choice. Without those flags,
                 // accept on either row would confirm straight away instead of selecting it.
                 bool alreadyChosen = item == _selected || item == _entry || item == _selectedTurn
-                                  || item == _selectedPick || item == _replayRun || item == _selectedFight
+                                  || Equals(item, _selectedPick) || item == _replayRun || item == _selectedFight
                                   || (item == RestartItem && _restartSelected)
                                   || (_savedSelected && item == _saved);
                 if (alreadyChosen)
@@ -1489,7 +1493,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         foreach ((PickChoice choice, PanelContainer row) in _pickRows)
         {
             row.AddThemeStyleboxOverride("panel",
-                (object)choice == _selectedPick ? _rowSelectedStyle
+                choice == _selectedPick ? _rowSelectedStyle
                 : choice == _hovered ? _rowHoverStyle
                 : _rowStyle);
         }
