@@ -127,6 +127,8 @@ internal static class Program
         // uninstall.exe is left in place because it is this running process.
         try { File.Delete(Path.Combine(InstallDir, "backtrack_icon.ico")); } catch { }
 
+        MessageBox.Show("BackTrack הוסר מהמחשב.", "BackTrack — הוסר", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
         // מחיקת המסיר עצמו ותיקיית התוכנה אחרי שהתהליך הזה יצא (ברקע, מוסתר)
         try
         {
@@ -138,8 +140,6 @@ internal static class Program
             Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = cmd, WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = false });
         }
         catch { }
-
-        MessageBox.Show("BackTrack הוסר מהמחשב.", "BackTrack — הוסר", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     static void StopApp()

@@ -50,8 +50,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
 {
     const string AskInstall = "BackTrack — התקנה", Installed = "BackTrack — ההתקנה הושלמה";
     const string AskUninstall = "BackTrack — הסרה", Uninstalled = "BackTrack — הוסר";
-    static readonly string SetupExe = typeof(SetupTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-        .Single(a => a.Key == "SetupExe").Value!;
+    static readonly string SetupExe = Metadata("SetupExe"), WindowsTools = Metadata("WindowsTools");
 
     readonly XDisplay display;
     readonly string home = Directory.CreateTempSubdirectory("backtrack-home-").FullName;
@@ -103,8 +102,12 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
         Assert.False(File.Exists(Path.Combine(InstallDir, "backtrack_icon.ico")));
         Assert.False(Directory.Exists(Path.Combine(Keys, "uninstall/backtrack")));
         Assert.False(Values("run").ContainsKey("BackTrack"));
+        Thread.Sleep(3000); // longer than the cleanup command waits for the uninstaller to end
         Press(done, "Return");
         Assert.True(setup.WaitForExit(30000), "the uninstaller did not end");
+        // The cleanup command (windows/cmd.exe here) takes uninstall.exe and the folder away.
+        for (int i = 0; i < 100 && Directory.Exists(InstallDir); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(InstallDir), "the install folder stayed");
     }
 
     void Install()
@@ -127,6 +130,7 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
         psi.Environment["DISPLAY"] = display.Name;
+        psi.Environment["PATH"] = WindowsTools + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_DESKTOP_DIR", "MONO_REGISTRY_PATH" }) psi.Environment.Remove(v);
         var p = Process.Start(psi)!;
         p.OutputDataReceived += (_, e) => { if (e.Data != null) output.Enqueue(e.Data); };
@@ -168,6 +172,9 @@ public sealed class SetupTests : IClassFixture<XDisplay>, IDisposable
         return XDocument.Load(file).Root!.Elements("value")
             .ToDictionary(v => (string)v.Attribute("name")!, v => ((string)v.Attribute("type")!, v.Value));
     }
+
+    static string Metadata(string key) =>
+        typeof(SetupTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
 
     static byte[] Resource(string name)
     {
