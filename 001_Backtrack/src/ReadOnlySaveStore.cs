@@ -17,7 +17,7 @@ public class ReadOnlySaveStore : DispatchProxy
     {
         // As in ReplayNetProxy, the field is set through the cast before the proxy is handed out.
         var proxy = Create<ISaveStore, ReadOnlySaveStore>();
-        ((ReadOnlySaveStore)(object)proxy)._real = real;
+        ((ReadOnlySaveStore)proxy)._real = real;
         return proxy;
     }
 

@@ -22,9 +22,9 @@ public class ReplayNetProxy : DispatchProxy
     internal static INetGameService Wrap(INetGameService live)
     {
         // Create returns an instance of a type built at runtime that derives from this class, so
-        // the cast through object reaches _live; it must be set before the proxy is handed out.
+        // the cast reaches _live; it must be set before the proxy is handed out.
         var proxy = Create<INetGameService, ReplayNetProxy>();
-        ((ReplayNetProxy)(object)proxy)._live = live;
+        ((ReplayNetProxy)proxy)._live = live;
         return proxy;
     }
 

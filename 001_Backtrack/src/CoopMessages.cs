@@ -36,7 +36,7 @@ public struct zzBacktrackMessage : INetMessage, IPacketSerializable
         // A presence flag precedes the run, so a null run round-trips as null.
         writer.WriteBool(run != null);
         if (run != null)
-            writer.Write<SerializableRun>(run);
+            writer.Write(run);
     }
     public void Deserialize(PacketReader reader)
     {
