@@ -129,8 +129,8 @@ internal static class FightRecorder
         fight.Won = _won;
         fight.Events = replay.events.Count;
         // The room hash of the turn history's current record, when that record holds this replay.
-        fight.RoomHash = TurnHistory.Current is { } uTurn && ReferenceEquals(uTurn.Replay, replay)
-            ? uTurn.RoomHash
+        fight.RoomHash = TurnHistory.Current is { } current && ReferenceEquals(current.Replay, replay)
+            ? current.RoomHash
             : null;
         fight.RecordedAt = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // At least 1: a fight that ends before any player turn start still reports turn 1.

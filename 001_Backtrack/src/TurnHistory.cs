@@ -44,7 +44,6 @@ using MegaCrit.Sts2.Core.Runs;
 using MegaCrit.Sts2.Core.Saves;
 using MegaCrit.Sts2.Core.Saves.Runs;
 using MegaCrit.Sts2.addons.mega_text;
-using SMath = System.Math;
 
 namespace Backtrack
 {
@@ -150,9 +149,9 @@ namespace Backtrack
                 .OrderBy(t => t.Ordinal).ToList();
             // The turn the save says is open may already have a mark of its own past
             // that position; it then opens again, unmarked.
-            bool earlier = known.All(t => t.Ordinal != at.Ordinal)
+            bool reopens = known.All(t => t.Ordinal != at.Ordinal)
                         && past.Any(t => t.Ordinal == at.Ordinal);
-            var points2 = points.Where(p => p.IsClosed && p.Boundary < at.Boundary)
+            var keptPoints = points.Where(p => p.IsClosed && p.Boundary < at.Boundary)
                 .OrderBy(p => p.Boundary)
                 .Select(p =>
                 {
@@ -175,7 +174,7 @@ namespace Backtrack
             // The position reached is fed as it stands, with nothing to skip.
             start.FeedTo = null;
             start.Skip = null;
-            points2.Add(start);
+            keptPoints.Add(start);
 
             fight.Replay = replay;
             fight.Ended = false;
@@ -183,9 +182,9 @@ namespace Backtrack
             fight.PlayerTurnsStarted = at.Ordinal;
             fight.Turns.Clear();
             fight.Turns.AddRange(known);
-            if (earlier) fight.Turns.Add(new TurnMark { Ordinal = at.Ordinal, TurnNumber = at.TurnNumber });
+            if (reopens) fight.Turns.Add(new TurnMark { Ordinal = at.Ordinal, TurnNumber = at.TurnNumber });
             fight.Points.Clear();
-            fight.Points.AddRange(points2);
+            fight.Points.AddRange(keptPoints);
             // Queued moves belong to the timeline being replaced.
             WaitingMoves.Clear();
             Current = fight;
@@ -296,28 +295,28 @@ namespace Backtrack
                     || run.DailyTime != null)
                     return;
                 if (run.DebugOnlyGetState() is not { } start) return;
-                var writer = LiveReplay();
+                var replay = LiveReplay();
                 // A recording that already holds entries didn't begin with this fight.
-                if (writer == null || writer.events.Count != 0) return;    // the recording isn't this fight's own
+                if (replay == null || replay.events.Count != 0) return;    // the recording isn't this fight's own
 
                 // A fight that isn't the run's first room is followed only when the
                 // event choices that led to it are known (see EventFights).
                 List<string> followed = null;
                 if (start.CurrentRoomCount != 1
-                    && (followed = EventFights.ChoicesBehind(start, writer, out string is_not)) == null)
+                    && (followed = EventFights.ChoicesBehind(start, replay, out string why)) == null)
                 {
-                    Log.Info($"[Backtrack] The fight on floor {start.TotalFloor} can't be undone: {is_not}");
+                    Log.Info($"[Backtrack] The fight on floor {start.TotalFloor} can't be undone: {why}");
                     return;
                 }
 
                 // The map drawings to load are carried into the recording.
-                var map_marks = run.MapDrawingsToLoad;
+                var drawings = run.MapDrawingsToLoad;
                 // Carried in, so the drawings are in place when the recording is played back.
-                if (map_marks != null) writer.serializableRun.MapDrawings = map_marks;
+                if (drawings != null) replay.serializableRun.MapDrawings = drawings;
 
                 var fight = new FightRecord
                 {
-                    Replay = writer,
+                    Replay = replay,
                     StartTime = Traverse.Create(run).Field<long>("_startTime").Value,
                     Encounter = EncounterTitle(combat),
                     Floor = start.TotalFloor,
@@ -443,8 +442,8 @@ namespace Backtrack
                 || f.Turns.Any(t => t.Boundary == move.boundary)) return;
 
             var queue = RunManager.Instance.ActionQueueSet;
-            if (Traverse.Create(queue).Field("_actionQueues").GetValue() is not System.Collections.IEnumerable played) return;
-            var pending = played.Cast<object>()
+            if (Traverse.Create(queue).Field("_actionQueues").GetValue() is not System.Collections.IEnumerable queues) return;
+            var pending = queues.Cast<object>()
                 .SelectMany(q => Traverse.Create(q).Field<List<GameAction>>("actions").Value ?? new())
                 .ToList();
             // _moves counts every move enqueued so far, so this is how many moves were enqueued

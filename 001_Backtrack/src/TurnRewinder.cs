@@ -136,10 +136,10 @@ internal static class TurnRewinder
 		if (fight?.Redo == null || RedoTarget(out var move, out _) is not { } point) return;
 
 		var going = "Redoing " + move;
-		var fight0 = fight; var future = fight0.Redo!;
+		var future = fight.Redo!;
 		// A banner follows a turn that was recorded in full.
 		var banner = future.Turns.Any(t => t.IsClosed && t.Boundary == point.Boundary);
-		Start(fight0, point, new Landing
+		Start(fight, point, new Landing
 		{
 			Going = going,
 			Curtain = "Redoing " + move + "…",
@@ -147,7 +147,7 @@ internal static class TurnRewinder
 			Source = future.Replay!,
 			Fallbacks = future.Turns,
 			Banner = banner,
-			AtPoint = (live, at) => TurnHistory.Restore(fight0, live, at, future.Turns, future.Points),
+			AtPoint = (live, at) => TurnHistory.Restore(fight, live, at, future.Turns, future.Points),
 		});
 	}
 
