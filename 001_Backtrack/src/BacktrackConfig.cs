@@ -39,7 +39,7 @@ internal sealed class BacktrackConfig
             // The value is trimmed and lower-cased, so " Always " becomes "always". Null or any
             // other value becomes "ask".
             Current.FriendsCanUndo = Current.FriendsCanUndo?.Trim().ToLowerInvariant() is { } f
-                && (f == FriendsAlways || f == FriendsNever) ? Current.FriendsCanUndo.Trim().ToLowerInvariant() : FriendsAsk;
+                && (f == FriendsAlways || f == FriendsNever) ? f : FriendsAsk;
             // Save handles its own write errors, so the loaded values stay in effect even if the
             // folder cannot be written.
             Save();

@@ -94,14 +94,14 @@ internal static class CheckpointStore
             if (json == null) continue;
             // Keyed by profile as well as slot, so switching profiles never reuses another
             // profile's last hash.
-            string sightKey = $"{SaveManager.Instance.CurrentProfileId}:{multiplayer}";
+            string slotKey = $"{SaveManager.Instance.CurrentProfileId}:{multiplayer}";
             var raw = RawHash(json);
             // Byte-identical slot contents skip deserialization entirely.
-            if (LastSeenSlot.TryGetValue(sightKey, out var seen) && seen == raw) continue;
+            if (LastSeenSlot.TryGetValue(slotKey, out var seen) && seen == raw) continue;
             Capture(json);
             // Recorded only after Capture returns. An exception leaves the old hash, so the next
             // save retries; an ineligible save is still recorded and not reparsed.
-            LastSeenSlot[sightKey] = raw;
+            LastSeenSlot[slotKey] = raw;
         }
     }
 
@@ -148,18 +148,18 @@ internal static class CheckpointStore
 
         RunIndex run = LoadRun(save.StartTime) ?? CreateRun(save);
         // player names may be unresolved at first; refresh them until they are
-        bool learnedNetIds = false;
+        bool learnedNames = false;
         // Players is null for single-player runs, so only multiplayer runs refresh names. The
         // refresh repeats until at least one name resolves.
         if (run.Players != null && run.Players.Any(p => p.Name.Length == 0))
         {
             run.Players = DescribePlayers(save);
-            learnedNetIds = run.Players.Any(p => p.Name.Length > 0);
+            learnedNames = run.Players.Any(p => p.Name.Length > 0);
         }
         // Head already holds this state. The index is rewritten only if names were just learned.
         if (run.Find(run.Head)?.Hash == hash)
         {
-            if (learnedNetIds) SaveIndex(run);
+            if (learnedNames) SaveIndex(run);
             return run;
         }
 

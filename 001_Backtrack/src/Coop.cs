@@ -592,7 +592,7 @@ internal static class Coop
                 UndoDetails[message.rewindId] = message.text;
                 break;
             case Kind.Arrived when host:
-                if (Follows.TryGetValue(message.rewindId, out var landed)) landed.Landed(sender, message.text);
+                if (Follows.TryGetValue(message.rewindId, out var follow)) follow.Landed(sender, message.text);
                 break;
             case Kind.Failed when host:
                 Follows.GetValueOrDefault(message.rewindId)?.Fail($"{Name(sender)} couldn't follow: {message.text}");

@@ -88,7 +88,7 @@ internal static class GameCompat
         var value = InputTypeProperty?.GetValue(manager);
         // True for a true bool or an enum value named "Controller"; false when neither property
         // exists.
-        return value != null && (value is bool b && b || value.ToString() == "Controller");
+        return value != null && (value is true || value.ToString() == "Controller");
     }
 
     // A NetError value by name, for a name that exists only in some versions.

@@ -496,16 +496,16 @@ namespace Backtrack
             //The model id is the loc key without its .title ending.
             var key = loc.EndsWith(".title") ? loc[..^".title".Length] : loc;
             // If the lookup throws, the title falls back to the model id.
-            var title_ = key;
+            var titleText = key;
             var description = "";
             try
             {
-                title_ = new LocString(table, loc).GetFormattedText();
+                titleText = new LocString(table, loc).GetFormattedText();
                 if (table == "relics" && ModelDb.GetByIdOrNull<RelicModel>(new ModelId("RELIC", key)) is { } relic)
                     description = Plain(relic.DynamicDescription.GetFormattedText());
             }
             catch (Exception) { }
-            return new Option(loc, Plain(title_), description);
+            return new Option(loc, Plain(titleText), description);
         }
 
         //The Ancient's name from its event id.

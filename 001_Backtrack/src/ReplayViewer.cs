@@ -799,8 +799,8 @@ internal sealed class ReplayViewer
 
       // The fight's record names the checkpoint it started from; where it
       // doesn't, the only checkpoint matching the recording's start is used.
-      var recordBased = Fight.RoomHash;
-      if (recordBased == null)
+      var startHash = Fight.RoomHash;
+      if (startHash == null)
       {
         var start = CheckpointInfo.Describe(ReplayStore.Read(_recording).serializableRun);
         var candidates = run.Checkpoints
@@ -812,11 +812,11 @@ internal sealed class ReplayViewer
           .Select(c => c.Hash).Distinct().ToList();
         // Two or more matching checkpoints give none, so playing on is refused rather than
         // guessed.
-        recordBased = candidates.Count == 1 ? candidates[0] : null;
+        startHash = candidates.Count == 1 ? candidates[0] : null;
       }
-      _fightStart = recordBased == null
+      _fightStart = startHash == null
         ? null
-        : run.Checkpoints.Where(c => c.Hash == recordBased).MaxBy(c => c.Seq);
+        : run.Checkpoints.Where(c => c.Hash == startHash).MaxBy(c => c.Seq);
       _checkpoints = _fightStart == null ? null : run;
       PlayOnWhy = _fightStart == null
         ? "the checkpoint this fight started from isn't kept any more"
@@ -857,7 +857,7 @@ internal sealed class ReplayViewer
   {
     private readonly ProgressState _progress;
     private readonly object _progressFiles;
-    private readonly FieldInfo _store;
+    private readonly FieldInfo _saveStoreField;
     private readonly object _realStore;
     private readonly FastModeType _fastMode;
     private readonly double _timeScale;
@@ -877,9 +877,9 @@ internal sealed class ReplayViewer
       object progressFiles = AccessTools.Field(typeof(SaveManager), "_progressSaveManager")?.GetValue(saves)
         ?? throw new MissingMemberException("SaveManager._progressSaveManager");
       _progressFiles = progressFiles;
-      _store = AccessTools.Field(progressFiles.GetType(), "_saveStore")
+      _saveStoreField = AccessTools.Field(progressFiles.GetType(), "_saveStore")
         ?? throw new MissingMemberException("ProgressSaveManager._saveStore");
-      _realStore = _store.GetValue(progressFiles)!;
+      _realStore = _saveStoreField.GetValue(progressFiles)!;
       var real = _realStore as ISaveStore
         ?? throw new InvalidOperationException("the progress file's store wasn't found");
       // A JSON round trip gives a separate copy of the progress, so what the replayed fight
@@ -891,7 +891,7 @@ internal sealed class ReplayViewer
       _progress = saves.Progress;
       // The file store is wrapped so nothing reaches the real progress file; Dispose puts back the
       // original.
-      _store.SetValue(progressFiles, ReadOnlySaveStore.Wrap(real));
+      _saveStoreField.SetValue(progressFiles, ReadOnlySaveStore.Wrap(real));
       saves.Progress = ProgressState.FromSerializable(copy, new DeserializationContext());
     }
 
@@ -903,7 +903,7 @@ internal sealed class ReplayViewer
       _disposed = true;
       var saves = SaveManager.Instance;
       saves.Progress = _progress;
-      _store.SetValue(_progressFiles, _realStore);
+      _saveStoreField.SetValue(_progressFiles, _realStore);
       saves.PrefsSave.FastMode = _fastMode;
       Engine.TimeScale = _timeScale;
       NDebugAudioManager.Instance?.StopAll();

@@ -323,10 +323,10 @@ internal static class Rewinder
         var undo = new Undo(store, savePath, run.StartTime, run.Head);
 
         // Reason is logged only when the rewind falls back to going through the lobby.
-        var viaPlayerInput = Coop.CanRewindInPlace(out var reason);
-        Log.Info($"[Backtrack] {target.Doing} (co-op run {run.StartTime}) {(viaPlayerInput ? "in place" : "through the lobby: " + reason)}");
+        var inPlace = Coop.CanRewindInPlace(out var reason);
+        Log.Info($"[Backtrack] {target.Doing} (co-op run {run.StartTime}) {(inPlace ? "in place" : "through the lobby: " + reason)}");
         try {
-            if (viaPlayerInput) {
+            if (inPlace) {
                 // Runs the wait and the load only at the point Coop chooses, so the file is
                 // replaced after any pending save has finished.
                 await Coop.HostRewindInPlace(where, async () => {

@@ -66,11 +66,11 @@ internal sealed class RunIndex
     {
         // A null head gives an empty list, and a parent with no matching checkpoint ends the walk.
         // For example, head 7 with parent 4, whose parent is 7, yields [7, 4].
-        var outLine = new List<CheckpointInfo>();
+        var timeline = new List<CheckpointInfo>();
         var seen = new HashSet<int>();
         for (var c = Find(Head); c != null && seen.Add(c.Seq); c = Find(c.Parent))
-            outLine.Add(c);
-        return outLine;
+            timeline.Add(c);
+        return timeline;
     }
 }
 
@@ -136,7 +136,7 @@ internal sealed class CheckpointInfo
     public static CheckpointInfo Describe(SerializableRun save)
     {
         // Per-player summaries are recorded only when the save holds more than one player.
-        var independent = save.Players.Count > 1;
+        var severalPlayers = save.Players.Count > 1;
         var info = new CheckpointInfo
         {
             CapturedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
@@ -170,7 +170,7 @@ internal sealed class CheckpointInfo
 
         // The local player first, as the window's rows expect (it skips the first entry, shown
         // on the line above); the others keep the save's order.
-        if (independent)
+        if (severalPlayers)
             info.Players = save.Players.OrderBy(p => ReferenceEquals(p, me) ? 0 : 1).Select(p => new CheckpointPlayer
             {
                 NetId = p.NetId,

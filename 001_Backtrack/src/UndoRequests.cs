@@ -21,21 +21,21 @@ internal static class UndoRequests
     // What a friend's undo buttons can offer right now; empty words mean nothing to undo.
     public static ClientUndoState CurrentState()
     {
-        var wire = BacktrackConfig.Current.FriendsCanUndo;
+        var setting = BacktrackConfig.Current.FriendsCanUndo;
         // Targets are only looked at while a fight runs and no rewind is under way; otherwise
         // every word stays empty.
         bool fighting = !Rewinder.Busy && CombatManager.Instance.IsInProgress;
         var turn = fighting ? TurnRewinder.Target(out _) : null;
         var move = fighting ? TurnRewinder.MoveTarget(out _) : null;
-        string gone = "";
-        var redoOk = fighting ? TurnRewinder.RedoTarget(out gone, out _) : null;
+        string redoMove = "";
+        var redo = fighting ? TurnRewinder.RedoTarget(out redoMove, out _) : null;
         return new ClientUndoState
         {
             Turn = turn?.Label ?? "",
             Move = move == null ? "" : move.Move ?? "the last move",
-            Redo = redoOk != null ? gone : "",
-            Ask = wire != "always",
-            Allowed = wire != "never",
+            Redo = redo != null ? redoMove : "",
+            Ask = setting != BacktrackConfig.FriendsAlways,
+            Allowed = setting != BacktrackConfig.FriendsNever,
         };
     }
 
@@ -45,8 +45,8 @@ internal static class UndoRequests
                                 string kind, string seen)
     {
         Log.Info($"[Backtrack] {name} asks to undo ({kind}: {seen})");
-        string wire = BacktrackConfig.Current.FriendsCanUndo;
-        if (wire == "never")
+        string setting = BacktrackConfig.Current.FriendsCanUndo;
+        if (setting == BacktrackConfig.FriendsNever)
         {
             Coop.TurnDown(net, friend, "The host doesn't let friends undo.");
             return;
@@ -64,7 +64,7 @@ internal static class UndoRequests
             Coop.TurnDown(net, friend, why);
             return;
         }
-        if (wire == "always")
+        if (setting == BacktrackConfig.FriendsAlways)
         {
             Notice.Show(name + " asked to " + doing + ".", 5);
             Carry(net, friend, kind, seen);
@@ -78,7 +78,7 @@ internal static class UndoRequests
             switch (answer)
             {
                 case RequestPrompt.Answer.AlwaysAllow:
-                    BacktrackConfig.Current.FriendsCanUndo = "always";
+                    BacktrackConfig.Current.FriendsCanUndo = BacktrackConfig.FriendsAlways;
                     BacktrackConfig.Save();
                     Log.Info("[Backtrack] Friends can undo without asking from now on");
                     Carry(net, friend, kind, seen);
