@@ -127,8 +127,8 @@ internal static class ReplayFeeder
                             pacing);
                     }
                     // The audience gets to watch each player-driven action before it is queued.
-                    if (pacing?.BeforePlayerAction is { } bundling && ActionQueueSet.IsGameActionPlayerDriven(action))
-                        await bundling(action, index);
+                    if (pacing?.BeforePlayerAction is { } beforeAction && ActionQueueSet.IsGameActionPlayerDriven(action))
+                        await beforeAction(action, index);
                     runs.ActionQueueSet.EnqueueWithoutSynchronizing(action);
                     // Counted once the enemy's turn is about to begin.
                     if (action is ReadyToBeginEnemyTurnAction)

@@ -89,7 +89,7 @@ internal static class UiHooks
 
         // The flags keep groups and scripts but not signals, so the copy does not carry the
         // source's click connections and pressing it never abandons the run.
-        var button = (NMainMenuTextButton)source.Duplicate(0b_0110);
+        var button = (NMainMenuTextButton)source.Duplicate((int)(Node.DuplicateFlags.Groups | Node.DuplicateFlags.Scripts));
         button.Name = ButtonName;
         // Just below Abandon run.
         buttons.AddChild(button);
@@ -102,14 +102,14 @@ internal static class UiHooks
         // Checked again whenever the Continue button shows or hides and whenever the Backtrack
         // screen closes.
         var cont = buttons.GetNodeOrNull<Control>("ContinueButton");
-        if (cont != null) cont.VisibilityChanged += RefreshArray;
-        BacktrackScreen.Closed += RefreshArray;
+        if (cont != null) cont.VisibilityChanged += RefreshButton;
+        BacktrackScreen.Closed += RefreshButton;
         // Closed is static and would otherwise keep calling into this menu after it is gone.
-        button.TreeExiting += () => BacktrackScreen.Closed -= RefreshArray;
-        RefreshArray();
+        button.TreeExiting += () => BacktrackScreen.Closed -= RefreshButton;
+        RefreshButton();
 
         // Shows the button only while there are runs to go back in.
-        void RefreshArray()
+        void RefreshButton()
         {
             // The Continue handler is never removed, so this can run after the button is freed.
             if (!Godot.GodotObject.IsInstanceValid(button)) return;
@@ -146,7 +146,7 @@ internal static class UiHooks
         }
         if (container.GetNodeOrNull(ButtonName) != null) return;
 
-        var button = (NPauseMenuButton)source.Duplicate(0b_0110);
+        var button = (NPauseMenuButton)source.Duplicate((int)(Node.DuplicateFlags.Groups | Node.DuplicateFlags.Scripts));
         button.Name = ButtonName;
         // Gives the copy its own material, so effects on one button don't show on Save and quit.
         UiKit.UnshareMaterial(button.GetNodeOrNull<CanvasItem>("ButtonImage"));

@@ -777,11 +777,10 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         IEnumerable<CheckpointInfo> shown = _showAbandoned ? _run.Checkpoints.OrderByDescending(c => c.Seq) : timeline;
         foreach (CheckpointInfo cp in shown)
         {
-            CheckpointInfo captured = cp;
-            PanelContainer row = BuildRow(captured, onTimeline.Contains(cp.Seq),
+            PanelContainer row = BuildRow(cp, onTimeline.Contains(cp.Seq),
                 isHead: cp.Seq == _run.Head);
             _list.AddChild(row);
-            _rows.Add((captured, row));
+            _rows.Add((cp, row));
         }
 
         if (_rows.Count == 0)
@@ -965,15 +964,15 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
 
         // A fight that began inside an event restarts from the event's choices, not the fight's
         // first turn.
-        bool event_ = _fight?.EventChoices is not null;
+        bool fromEvent = _fight?.EventChoices is not null;
         line.AddChild(UiKit.Text("New draws", 26, StsColors.gold, width: 120));
 
-        Label action = UiKit.Text(event_ ? "Start the event over with a new shuffle"
+        Label action = UiKit.Text(fromEvent ? "Start the event over with a new shuffle"
             : "Start the fight over with a new shuffle", 24, StsColors.cream);
         action.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         line.AddChild(action);
 
-        string detail = event_
+        string detail = fromEvent
             ? $"Floor {_fight?.Floor}  ·  back to the event's choices; pick the fight again for a different hand and different draws"
             : $"Floor {_fight?.Floor}  ·  same enemies, a different hand and different draws  ·  HP and potions as the fight began";
 
@@ -1251,12 +1250,11 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
 
             if (_selectedTurn is { } turn)
             {
-                string turnWhat = _run.Multiplayer
+                return _run.Multiplayer
                     ? "Everyone's fight goes back to the start of " + turn.Label
                     + " together: same hands, same draws, same enemy intents."
                     : "The fight goes back to the start of " + turn.Label
                     + ": same hand, same draws, same enemy intents.";
-                return turnWhat;
             }
 
             if (_restartSelected)
@@ -1276,10 +1274,10 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
                       + "your lobby reopens; friends rejoin from Multiplayer → Join.";
             }
 
-            bool event_ = _fight?.EventChoices is not null; // which one event and start-over hints speak of
+            bool fromEvent = _fight?.EventChoices is not null; // whether the start-over hints speak of the event or the fight
             if (_fight is not null && _turnsUndoable)
             {
-                return event_
+                return fromEvent
                     ? "Pick a turn of this fight to go back to its start, start the event it began in over with new draws, or pick a checkpoint to rewind to. HP, gold, deck, relics and potions all go back to how they were."
                     : "Pick a turn of this fight to go back to its start, start it over with new draws, or pick a checkpoint to rewind to. HP, gold, deck, relics and potions all go back to how they were.";
             }
@@ -1289,7 +1287,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
             if (_run.Multiplayer && TurnHistory.Current is not null
                 && !TurnRewinder.Available(out string reason) && reason.Length > 0)
             {
-                string restart = event_ ? "Start the event over with new draws" : "Start the fight over with new draws";
+                string restart = fromEvent ? "Start the event over with new draws" : "Start the fight over with new draws";
                 return ("Undo turn isn't available: " + reason + ". " + (Coop.CanRewindInPlace(out _)
                         ? restart + ", or pick a checkpoint: everyone's run goes back together."
                         : "")).TrimEnd();
@@ -1297,7 +1295,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
 
             if (_fight is not null)
             {
-                return event_
+                return fromEvent
                     ? "Start the event this fight began in over with new draws, or pick a checkpoint to rewind to. HP, gold, deck, relics and potions all go back to how they were."
                     : "Start this fight over with new draws, or pick a checkpoint to rewind to. HP, gold, deck, relics and potions all go back to how they were.";
             }
@@ -1331,11 +1329,11 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         // The null-conditional compare is false when _saved is null, which gives "a fight".
         string encounter = _saved?.Encounter.Length > 0 ? "the fight against " + _saved.Encounter : "a fight";
         string lead;
-        if (_saved is { } st && _savedSelected)
+        if (_saved is { } saved && _savedSelected)
         {
-            lead = $"The run was left in {encounter}, at {st.Label}. It picks up right there" +
+            lead = $"The run was left in {encounter}, at {saved.Label}. It picks up right there" +
                    (_run!.Multiplayer ? " once everyone has joined (they need Spire Save Manager " +
-                    (st.EventChoices is not null ? "0.6" : "0.3") + " or later)" : "") + ".";
+                    (saved.EventChoices is not null ? "0.6" : "0.3") + " or later)" : "") + ".";
         }
         else if (_saved is { } left && _selected?.Seq == _run!.Head) // the row under the fight
         {

@@ -92,7 +92,7 @@ internal static class Curtain
             _reel = reel;
             _started = Time.GetTicksUsec();
             // The whole trail of frames right through, thirty to the second
-            _seconds = Math.Clamp(reel.Count * (1.0 / 15) / 2, 0.5, 1.4);
+            _seconds = Math.Clamp(reel.Count * RewindTape.FrameSeconds / 2, 0.5, 1.4);
             _glyph!.Forward = forward;
             _glyph.Visible = BacktrackConfig.Current.RewindVhsLook > 0;
             _glyph.QueueRedraw();

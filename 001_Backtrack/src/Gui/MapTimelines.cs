@@ -374,18 +374,18 @@ internal static class MapTimelines
         public static readonly Vector2 Origin = new(-4000, -8000);
 
         public readonly System.Collections.Generic.List<(List<Vector2> Route, Color Color)> Routes = new();
-        public readonly System.Collections.Generic.List<(Vector2 From, Color Color, bool Died)> Ends = new();
+        public readonly System.Collections.Generic.List<(Vector2 At, Color Color, bool Died)> Ends = new();
 
         public override void _Draw()
         {
             // Undoes the control's own offset so routes use map-content coordinates: a point at
             // (100, 200) draws at local (4100, 8200).
             DrawSetTransform(-Origin);
-            foreach (var (from, color) in Routes)
+            foreach (var (route, color) in Routes)
             {
                 var c = color; c.A = 0.85f;
-                for (int i = 1; i < from.Count; i++)
-                    DrawDashedLine(from[i - 1], from[i], c, 6f, 14f);
+                for (int i = 1; i < route.Count; i++)
+                    DrawDashedLine(route[i - 1], route[i], c, 6f, 14f);
             }
             foreach (var (at, color, died) in Ends)
             {

@@ -214,7 +214,7 @@ public sealed partial class UndoButtons : Node
         string turn = "", move = "", redo = "";
         bool askedAlready = false;
         // Anything not found this round stays null, which hides its button.
-        _turnAction = _undoAction = _redoAction = _redoAction = null;
+        _turnAction = _undoAction = _redoAction = null;
 
         if (!Rewinder.Busy && CombatManager.Instance.IsInProgress)
         {
@@ -249,20 +249,20 @@ public sealed partial class UndoButtons : Node
             }
             else
             {
-                if (TurnRewinder.Target(out var caption) is { } target)
+                if (TurnRewinder.Target(out _) is { } target)
                 {
                     turn = target.Label;
                     _turnAction = () => TurnRewinder.Begin(target);
                 }
 
-                if (TurnRewinder.MoveTarget(out caption) is { } moveTurn)
+                if (TurnRewinder.MoveTarget(out _) is { } moveTurn)
                 {
                     // Move may be null; a generic name is used then.
                     move = "Take back " + (moveTurn.Move ?? "the last move") + " (Ctrl+Z)";
                     _undoAction = TurnRewinder.BeginMove;
                 }
 
-                if (TurnRewinder.RedoTarget(out var redoMove, out caption) != null)
+                if (TurnRewinder.RedoTarget(out var redoMove, out _) != null)
                 {
                     redo = "Bring back " + redoMove + " (Ctrl+Y)";
                     _redoAction = TurnRewinder.BeginRedo;
@@ -481,7 +481,7 @@ public sealed partial class UndoButtons : Node
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static bool ControllerMode() => NControllerManager.Instance is { } ui && GameCompat.UsingController(ui);
+    private static bool ControllerMode() => NControllerManager.Instance is { } manager && GameCompat.UsingController(manager);
 
     private static Texture2D? CancelGlyph() => Glyph(MegaInput.cancel);
 
