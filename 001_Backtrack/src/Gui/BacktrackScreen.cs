@@ -333,9 +333,7 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         _abandonedToggle.Toggled += on =>
         {
             _showAbandoned = on;
-            _abandonedToggle.Text = on
-                ? "Hide abandoned timelines"
-                : $"Show abandoned timelines ({_run!.Checkpoints.Count - _run.CurrentTimeline().Count})";
+            UpdateAbandonedCaption();
             // Showing abandoned checkpoints changes which rows exist, so the list is rebuilt
             // rather than restyled.
             RebuildList();
@@ -590,12 +588,16 @@ public sealed partial class BacktrackScreen : Control, IScreenContext
         // No signal, because Toggled would rebuild the list, and the RebuildList call below
         // already does that.
         _abandonedToggle.SetPressedNoSignal(_showAbandoned);
-        _abandonedToggle.Text = _showAbandoned
-            ? "Hide abandoned timelines"
-            : $"Show abandoned timelines ({hidden})";
+        UpdateAbandonedCaption();
 
         RebuildList();
     }
+
+    /// <summary>The toggle's caption: how many checkpoints it would show, or that it hides them.</summary>
+    private void UpdateAbandonedCaption() =>
+        _abandonedToggle.Text = _showAbandoned
+            ? "Hide abandoned timelines"
+            : $"Show abandoned timelines ({_run!.Checkpoints.Count - _run.CurrentTimeline().Count})";
 
     /// <summary>
     /// Sets the selected run in progress aside, so a new one can be started or hosted.
